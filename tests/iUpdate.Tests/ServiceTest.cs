@@ -1,0 +1,77 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Microsoft.Win32;
+using UpdateServerStub;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace com.bratanix.Tests
+{
+    /// Runs iUpdateMain.Main() as the service does, on data folders, registry and a
+    /// stand-in update server made for each test, and removes them afterwards.
+    public abstract class ServiceTest : IDisposable
+    {
+        protected const string REGKEY = @"SOFTWARE\INCA Hellas\iUpdate";
+        protected readonly string ServerDir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+        protected readonly string Url;
+        protected readonly UpdateServer Server;
+
+        protected ServiceTest()
+        {
+            Clean();
+            Directory.CreateDirectory(ServerDir);
+            Directory.CreateDirectory(iUpdateLib.RootDir);
+            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            Url = String.Format("http://127.0.0.1:{0}", port);
+            Server = new UpdateServer(port, ServerDir);
+            Server.Start();
+        }
+
+        public void Dispose()
+        {
+            Server.Stop();
+            Directory.Delete(ServerDir, true);
+            Clean();
+        }
+
+        private static void Clean()
+        {
+            if (Directory.Exists(iUpdateLib.RootDir))
+                Directory.Delete(iUpdateLib.RootDir, true);
+            Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\INCA Hellas", false);
+        }
+
+        protected static void SetSetting(string name, string value)
+        {
+            using (RegistryKey k = Registry.LocalMachine.CreateSubKey(REGKEY))
+            {
+                k.SetValue(name, value);
+            }
+        }
+
+        /// Runs the service's loop until done() holds or 30 seconds pass, then stops it
+        /// as the service does; says whether done() held.
+        protected static bool RunService(Func<bool> done)
+        {
+            iUpdateMain main = new iUpdateMain("iUpdateTest");
+            Thread t = new Thread(new ThreadStart(main.Main));
+            t.Start();
+            DateTime end = DateTime.UtcNow.AddSeconds(30);
+            bool ok;
+            while (!(ok = done()) && DateTime.UtcNow < end)
+            {
+                Thread.Sleep(100);
+            }
+            main.Abort = true;
+            Assert.True(t.Join(10000), "the loop did not end after Abort");
+            return ok;
+        }
+    }
+}
