@@ -1,8 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Xml.Serialization;
 using Microsoft.Win32;
 using UpdateServerStub;
 using Xunit;
@@ -46,6 +48,45 @@ namespace com.bratanix.Tests
             if (Directory.Exists(iUpdateLib.RootDir))
                 Directory.Delete(iUpdateLib.RootDir, true);
             Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\INCA Hellas", false);
+        }
+
+        /// Registers programs in RootDir\iUpdate.xml; each is on the stand-in server,
+        /// with a LocalPath of its own under ServerDir.
+        protected iUpdateLib.RegClass[] Register(params string[] programs)
+        {
+            List<iUpdateLib.RegClass> list = new List<iUpdateLib.RegClass>();
+            foreach (string p in programs)
+            {
+                iUpdateLib.RegClass r = new iUpdateLib.RegClass();
+                r.Program = p;
+                r.Version = "1.0";
+                r.Serial = "SN-" + p;
+                r.Url = Url;
+                r.Host = new Uri(Url).Authority;
+                r.LocalPath = Path.Combine(ServerDir, "local-" + p);
+                list.Add(r);
+            }
+            using (StreamWriter sw = new StreamWriter(Path.Combine(iUpdateLib.RootDir, "iUpdate.xml")))
+            {
+                new XmlSerializer(typeof(List<iUpdateLib.RegClass>)).Serialize(sw, list);
+            }
+            return list.ToArray();
+        }
+
+        /// Writes the stand-in server's releases.ini and a served file of each name.
+        protected void Offer(string releases, params string[] files)
+        {
+            File.WriteAllText(Path.Combine(ServerDir, "releases.ini"), releases);
+            foreach (string f in files)
+                File.WriteAllText(Path.Combine(ServerDir, f), "content of " + f);
+        }
+
+        protected static T Read<T>(string fname)
+        {
+            using (StreamReader sr = new StreamReader(fname))
+            {
+                return (T)new XmlSerializer(typeof(T)).Deserialize(sr);
+            }
         }
 
         protected static void SetSetting(string name, string value)
