@@ -42,7 +42,7 @@ namespace com.bratanix
                     foreach (KeyValuePair<string, string> file in files)
                     {
                         content.Add(new ByteArrayContent(File.ReadAllBytes(file.Value)),
-                            String.Format("\"{0}\"", file.Key), String.Format("\"{0}\"", Path.GetFileName(file.Value)));
+                            String.Format("\"{0}\"", file.Key), Path.GetFileName(file.Value));
                     }
                     HttpResponseMessage resp = client.PostAsync(url, content).Result;
                     resp.EnsureSuccessStatusCode();
