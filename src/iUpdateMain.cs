@@ -506,6 +506,7 @@ namespace com.bratanix
 
                         List<QueryResult> lqr = iUpdateLib.GetListOfQueryResults();
                         int request_cnt = 0;
+                        List<iUpdateLib.RegClass> asked = new List<iUpdateLib.RegClass>();
                         foreach (iUpdateLib.RegClass item in pair.Value)
                         {
                             bool request_send = false;
@@ -522,6 +523,7 @@ namespace com.bratanix
                             if (!request_send)
                             {
                                 request_cnt++;
+                                asked.Add(item);    // the answer's indexes are those of the programs asked
                                 payload.AppendFormat("&prog[]={0}&version[]={1}&serial[]={2}",
                                     item.Program, item.Version, item.Serial);
                             }
@@ -544,7 +546,7 @@ namespace com.bratanix
                             wc.OpenReadCompleted += this.orceh;
                             wc.OpenReadAsync(
                                 new Uri(payload.ToString()),
-                                new StateData(pair.Key, pair.Value, wc)
+                                new StateData(pair.Key, asked, wc)
                             );
                         }
                     }

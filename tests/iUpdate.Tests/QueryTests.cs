@@ -41,6 +41,26 @@ namespace com.bratanix.Tests
         }
 
         [Fact]
+        public void ProgramNotAskedForIsLeftOutOfTheAnswersIndexes()
+        {
+            Offer("[prog1]\nVersion=2.0\nFile=prog1.dat|%PROG\\bin\n", "prog1.dat");
+            iUpdateLib.RegClass[] reg = Register("installed", "prog1");
+            QueryResult done = new QueryResult();
+            done.BaseUrl = Url;
+            done.Program = "installed";
+            done.Version = "1.0";
+            done.State = QueryState.Downloaded;
+            iUpdateLib.SaveListOfQueryResults(new List<QueryResult>(new QueryResult[] { done }));
+            string fname = String.Format(@"{0}\new{1:X}.xml", iUpdateLib.FilesDir, Url.GetHashCode());
+
+            Assert.True(RunService(delegate { return File.Exists(fname); }));
+
+            ResponseObject ro = Assert.Single(Read<List<ResponseObject>>(fname));
+            Assert.Equal("prog1", ro.Program);
+            Assert.Equal(String.Format(@"{0}\bin", reg[1].LocalPath), Assert.Single(ro.Data).Dest);
+        }
+
+        [Fact]
         public void AnswerIsCleanedOfWhatIsNotNeeded()
         {
             iUpdateLib.RegClass[] reg = Register("a", "b");
