@@ -13,9 +13,8 @@ namespace com.bratanix.Tests
         {
             string location = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/');
             SetSetting("Location", location);
-            string imessage = Path.Combine(iUpdateLib.RootDir, "imessage");
 
-            Assert.True(RunService(delegate { return Directory.Exists(imessage); }));
+            Assert.True(RunService(delegate { return Directory.Exists(IMessageDir); }));
 
             iUpdateLib.RegClass r = Assert.Single(Read<List<iUpdateLib.RegClass>>(Path.Combine(iUpdateLib.RootDir, "iUpdate.xml")));
             Assert.Equal("iupdate", r.Program);
@@ -30,7 +29,7 @@ namespace com.bratanix.Tests
         {
             Offer("[prog1]\nVersion=2.0\nFile=prog1.dat|%TEMP\n", "prog1.dat");
             Register("prog1");
-            string fname = String.Format(@"{0}\new{1:X}.xml", iUpdateLib.FilesDir, Url.GetHashCode());
+            string fname = ResultsFile("new");
             string trigger = String.Format(@"{0}\$$$1.TMP", iUpdateLib.FilesDir);
             bool dropped = false;
 

@@ -23,7 +23,7 @@ namespace com.bratanix.Tests
             SetSetting("BITS polling period", "300");
             Offer("[lic]\nVersion=2.0\nLicense=Commercial\nFile=lic.dat|%TEMP\n", "lic.dat");
             Register("lic");
-            string cmp = String.Format(@"{0}\cmp{1:X}.xml", iUpdateLib.FilesDir, Url.GetHashCode());
+            string cmp = ResultsFile("cmp");
 
             Assert.True(RunService(delegate { return File.Exists(cmp); }));
 
@@ -32,7 +32,7 @@ namespace com.bratanix.Tests
             ResponseObject ro = Assert.Single(Read<List<ResponseObject>>(cmp));
             Assert.Equal("lic", ro.Program);
             Assert.Equal("2.0", ro.Version);
-            Assert.Empty(Read<List<ResponseObject>>(String.Format(@"{0}\new{1:X}.xml", iUpdateLib.FilesDir, Url.GetHashCode())));
+            Assert.Empty(Read<List<ResponseObject>>(ResultsFile("new")));
         }
 
         [Fact]

@@ -8,12 +8,10 @@ namespace com.bratanix.Tests
 {
     public class MessageTests : ServiceTest
     {
-        private readonly string imessage = Path.Combine(iUpdateLib.RootDir, "imessage");
-
         /// Queues a message as a client does: a folder with ~imessage.xml and the attachments.
         private string Queue(string name, string progname, string message, params string[] attachments)
         {
-            string dir = Path.Combine(imessage, name);
+            string dir = Path.Combine(IMessageDir, name);
             Directory.CreateDirectory(dir);
             cDATA data = new cDATA();
             data.progname = progname;

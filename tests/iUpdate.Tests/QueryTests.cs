@@ -14,7 +14,7 @@ namespace com.bratanix.Tests
         {
             Offer("[prog1]\nVersion=2.0\nFile=prog1.dat|%PROG\\bin\nExec=%PROG\\bin\\prog1.dat\n", "prog1.dat");
             iUpdateLib.RegClass[] reg = Register("prog1", "unknown");
-            string fname = String.Format(@"{0}\new{1:X}.xml", iUpdateLib.FilesDir, Url.GetHashCode());
+            string fname = ResultsFile("new");
 
             Assert.True(RunService(delegate { return File.Exists(fname); }));
 
@@ -51,7 +51,7 @@ namespace com.bratanix.Tests
             done.Version = "1.0";
             done.State = QueryState.Downloaded;
             iUpdateLib.SaveListOfQueryResults(new List<QueryResult>(new QueryResult[] { done }));
-            string fname = String.Format(@"{0}\new{1:X}.xml", iUpdateLib.FilesDir, Url.GetHashCode());
+            string fname = ResultsFile("new");
 
             Assert.True(RunService(delegate { return File.Exists(fname); }));
 

@@ -18,6 +18,7 @@ namespace com.bratanix.Tests
     public abstract class ServiceTest : IDisposable
     {
         protected const string REGKEY = @"SOFTWARE\INCA Hellas\iUpdate";
+        protected static readonly string IMessageDir = Path.Combine(iUpdateLib.RootDir, "imessage");
         protected readonly string ServerDir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
         protected readonly string Url;
         protected readonly UpdateServer Server;
@@ -79,6 +80,12 @@ namespace com.bratanix.Tests
             File.WriteAllText(Path.Combine(ServerDir, "releases.ini"), releases);
             foreach (string f in files)
                 File.WriteAllText(Path.Combine(ServerDir, f), "content of " + f);
+        }
+
+        /// FilesDir\new<hash>.xml or FilesDir\cmp<hash>.xml of the stand-in server.
+        protected string ResultsFile(string prefix)
+        {
+            return String.Format(@"{0}\{1}{2:X}.xml", iUpdateLib.FilesDir, prefix, Url.GetHashCode());
         }
 
         protected static T Read<T>(string fname)

@@ -9,8 +9,7 @@ namespace com.bratanix.Tests
         [Fact]
         public void LoopRunsUntilAbortIsSet()
         {
-            string imessage = Path.Combine(iUpdateLib.RootDir, "imessage");
-            Assert.True(RunService(delegate { return Directory.Exists(imessage); }));
+            Assert.True(RunService(delegate { return Directory.Exists(IMessageDir); }));
         }
     }
 }
