@@ -44,26 +44,30 @@ namespace com.bratanix
                 return;
 
             intimer = true;
-
-            load_regclass();
-
-            if (!Directory.Exists(path1))
-                Directory.CreateDirectory(path1);
-
-            string[] dlist = Directory.GetDirectories(path1);
-            for (int i = 0; i < dlist.Length; i++)
+            try
             {
-                if (process_dir(dlist[i]))
+                load_regclass();
+
+                if (!Directory.Exists(path1))
+                    Directory.CreateDirectory(path1);
+
+                string[] dlist = Directory.GetDirectories(path1);
+                for (int i = 0; i < dlist.Length; i++)
                 {
-                    try
+                    if (process_dir(dlist[i]))
                     {
-                        Directory.Delete(dlist[i], true);
+                        try
+                        {
+                            Directory.Delete(dlist[i], true);
+                        }
+                        catch { }
                     }
-                    catch { }
                 }
             }
-
-            intimer = false;
+            finally
+            {
+                intimer = false;
+            }
         }
 
         private bool process_dir(string subdir)
@@ -123,6 +127,7 @@ namespace com.bratanix
                 {
                     object obj = k.GetValue("PCID", "0");
                     account = (string)obj;
+                    k.Close();
                 }
             }
             catch (Exception ex)
@@ -178,7 +183,10 @@ namespace com.bratanix
                             if (k == null)
                                 k = hklm.CreateSubKey(theKey);
                             if (k != null)
+                            {
                                 k.SetValue("PCID", cat[i].Substring(5));
+                                k.Close();
+                            }
                         }
                         catch (Exception ex)
                         {
@@ -274,6 +282,9 @@ namespace com.bratanix
         private string ServiceName;
 
         private System.Threading.Timer QueryTimer;
+        private System.Threading.Timer CheckTimer;
+        private System.Threading.Timer MsgTimer;
+        private System.Threading.Timer CheckMsgTimer;
         private List<WebClient> wcl = new List<WebClient>();
 
         private IBackgroundCopyManager bcm;
@@ -382,8 +393,8 @@ namespace com.bratanix
 
             RegisterMyself();
 
-            System.Threading.Timer CheckTimer = new System.Threading.Timer(new System.Threading.TimerCallback(OnCheckTimer));
-            System.Threading.Timer MsgTimer = new System.Threading.Timer(new System.Threading.TimerCallback(OnMsgTimer));
+            CheckTimer = new System.Threading.Timer(new System.Threading.TimerCallback(OnCheckTimer));
+            MsgTimer = new System.Threading.Timer(new System.Threading.TimerCallback(OnMsgTimer));
 
             QueryTimer.Change(0, pollqs);
             CheckTimer.Change(0, pollchk);
@@ -449,7 +460,7 @@ namespace com.bratanix
 
             if (File.Exists(path1c2))
             {
-                System.Threading.Timer CheckMsgTimer = new System.Threading.Timer(new System.Threading.TimerCallback(OnCheckMsgTimer));
+                CheckMsgTimer = new System.Threading.Timer(new System.Threading.TimerCallback(OnCheckMsgTimer));
                 QueryTimer.Change(0, 10 * 60 * 1000);
                 CheckMsgTimer.Change(60 * 60 * 1000, Timeout.Infinite);
                 File.Delete(path1c2);
@@ -487,6 +498,8 @@ namespace com.bratanix
             do
             {
             } while (!Abort && !Monitor.TryEnter(this, 200));
+            if (!Monitor.IsEntered(this))
+                return;
 
             QueryServerFlag = false;
 
@@ -973,7 +986,7 @@ namespace com.bratanix
                 {
                     EveryoneRule = new FileSystemAccessRule(
                         "Everyone",
-                        FileSystemRights.FullControl,
+                        FileSystemRights.Modify,
                         AccessControlType.Allow);
                 }
 
@@ -986,7 +999,7 @@ namespace com.bratanix
                 else if (Directory.Exists(file_or_dir))
                 {
                     DirectoryInfo dif = new DirectoryInfo(file_or_dir);
-                    DirectorySecurity ds = new DirectorySecurity();
+                    DirectorySecurity ds = dif.GetAccessControl();
                     ds.SetAccessRule(EveryoneRule);
                     dif.SetAccessControl(ds);
                 }
@@ -1090,7 +1103,8 @@ namespace com.bratanix
                             if (cat.Length >= 2)
                             {
                                 parm2 = cat[1].Trim();
-                                Int32.TryParse(parm2, out aidx);
+                                if (!Int32.TryParse(parm2, out aidx))
+                                    aidx = -1;  // single index form: the value is parm2
                             }
                             else
                             {
@@ -1287,9 +1301,17 @@ namespace com.bratanix
             do
             {
             } while (!Abort && !Monitor.TryEnter(this, 200));
+            if (!Monitor.IsEntered(this))
+                return;
             CheckDownloads = false;
-            CheckBITSDownloads_Inner(forBITS);
-            Monitor.Exit(this);
+            try
+            {
+                CheckBITSDownloads_Inner(forBITS);
+            }
+            finally
+            {
+                Monitor.Exit(this);
+            }
         }
 
         private void CheckBITSDownloads_Inner(Dictionary<string, ResponseObject> forBITS)
@@ -1373,6 +1395,10 @@ namespace com.bratanix
                             BITSJobs.Add(inskvp.Key, new MyJobObject(job));
                             BITSJobs[inskvp.Key].suspended = true;
                             AddFiles(job, TempDir, inskvp, lqr);
+                        }
+                        else
+                        {
+                            continue;   // no job to check below
                         }
                     }
                     else if (BITSJobs[inskvp.Key].transferred) // downloaded
@@ -1731,6 +1757,7 @@ namespace com.bratanix
             else
             {
                 CancelEx(job);
+                job = null;
                 qs = QueryState.Initial;
             }
             kvp.Value.SetState(lqr, qs);

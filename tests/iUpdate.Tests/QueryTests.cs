@@ -91,6 +91,20 @@ namespace com.bratanix.Tests
             Assert.True(Directory.Exists(ro.Data[1].Dest));
         }
 
+        [Fact]
+        public void SingleIndexFormKeepsItsValues()
+        {
+            string answer = "PROG[0]=a\nOK[0]=2.0\nURL[0]=http://127.0.0.1:1/a.dat\nFILE[0]=a.dat\nEXEC[0]=a.dat";
+
+            Dictionary<int, ResponseObject> d = (Dictionary<int, ResponseObject>)Call(new iUpdateMain("iUpdateTest"), "ParseResults", Url, answer);
+
+            ResponseObject ro = Assert.Single(d.Values);
+            ResponseFileData f = Assert.Single(ro.Data);
+            Assert.Equal("http://127.0.0.1:1/a.dat", f.Url);
+            Assert.Equal("a.dat", f.LocalName);
+            Assert.Equal("a.dat", Assert.Single(ro.Exec));
+        }
+
         private static object Call(iUpdateMain main, string method, params object[] args)
         {
             return typeof(iUpdateMain).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(main, args);
