@@ -31,10 +31,10 @@ namespace com.bratanix
         private const string SUFFIX = " (iUpdate)";
 
         // Below this line is for sending/receiving messages
-        private string path1 = String.Format(@"{0}\INCA Hellas\imessage", CommonApplicationDataFolder);
+        private string messageDir = String.Format(@"{0}\INCA Hellas\imessage", CommonApplicationDataFolder);
         private bool intimer = false;
 
-        private iUpdateLib.RegClass[] rca;
+        private iUpdateLib.RegClass[] registeredPrograms;
 
         private void iMessageMain()
         {
@@ -48,10 +48,10 @@ namespace com.bratanix
             {
                 load_regclass();
 
-                if (!Directory.Exists(path1))
-                    Directory.CreateDirectory(path1);
+                if (!Directory.Exists(messageDir))
+                    Directory.CreateDirectory(messageDir);
 
-                string[] dlist = Directory.GetDirectories(path1);
+                string[] dlist = Directory.GetDirectories(messageDir);
                 for (int i = 0; i < dlist.Length; i++)
                 {
                     if (process_dir(dlist[i]))
@@ -89,12 +89,12 @@ namespace com.bratanix
 
             try
             {
-                XmlSerializer xameritis = new XmlSerializer(typeof(cDATA));
+                XmlSerializer serializer = new XmlSerializer(typeof(cDATA));
                 using (StreamReader sr = new StreamReader(fname))
                 {
                     try
                     {
-                        xdata = (cDATA)xameritis.Deserialize(sr);
+                        xdata = (cDATA)serializer.Deserialize(sr);
                     }
                     catch (Exception ex)
                     {
@@ -153,14 +153,14 @@ namespace com.bratanix
             if (xdata.subject != null)
                 req_par.Add("subject", xdata.subject);
 
-            string x1 = String.Format("http://{0}/myweb/imessage.php", address);
-            iFormSend fs = new iFormSend(x1, req_par);
+            string url = String.Format("http://{0}/myweb/imessage.php", address);
+            iFormSend fs = new iFormSend(url, req_par);
 
             string[] attachments = Directory.GetFiles(subdir);
             for (int i = 0; attachments != null && i < attachments.Length; i++)
             {
-                string z = Path.GetFileName(attachments[i]);
-                if (z != "." && z != ".." && z != "~imessage.xml")
+                string name = Path.GetFileName(attachments[i]);
+                if (name != "." && name != ".." && name != "~imessage.xml")
                 {
                     fs.AddFile(String.Format("USRFILE{0}", i), attachments[i]);
                 }
@@ -211,7 +211,7 @@ namespace com.bratanix
 
         private void load_regclass()
         {
-            rca = null;
+            registeredPrograms = null;
 
             string fname = String.Format(@"{0}\INCA Hellas\iUpdate.xml",
                                         Environment.GetFolderPath(
@@ -225,7 +225,7 @@ namespace com.bratanix
                     {
                         try
                         {
-                            rca = (iUpdateLib.RegClass[])x.Deserialize(sr);
+                            registeredPrograms = (iUpdateLib.RegClass[])x.Deserialize(sr);
                         }
                         catch (Exception ex)
                         {
@@ -243,15 +243,15 @@ namespace com.bratanix
 
         private string get_web_server(string progname)
         {
-            if (rca == null)
+            if (registeredPrograms == null)
                 return null;
 
             try
             {
-                for (int i = 0; i < rca.Length; i++)
+                for (int i = 0; i < registeredPrograms.Length; i++)
                 {
-                    if (rca[i].Program.ToLower() == progname.ToLower())
-                        return rca[i].Host;
+                    if (registeredPrograms[i].Program.ToLower() == progname.ToLower())
+                        return registeredPrograms[i].Host;
                 }
             }
             catch (Exception ex)
@@ -263,8 +263,8 @@ namespace com.bratanix
 
         // End of iMessage; below this line downloads are managed
 
-        private readonly string path1c1 = String.Format(@"{0}\$$$1.TMP", iUpdateLib.FilesDir);
-        private readonly string path1c2 = String.Format(@"{0}\$$$2.TMP", iUpdateLib.FilesDir);
+        private readonly string queryNowFile = String.Format(@"{0}\$$$1.TMP", iUpdateLib.FilesDir);
+        private readonly string queryOftenFile = String.Format(@"{0}\$$$2.TMP", iUpdateLib.FilesDir);
 
         public bool Abort
         {
@@ -297,7 +297,7 @@ namespace com.bratanix
             ServiceName = iUpdateLib.ServiceName = sname;
             Abort = false;
             QueryTimer = new System.Threading.Timer(new System.Threading.TimerCallback(OnQueryTimer));
-            orceh = new OpenReadCompletedEventHandler(wc_OpenReadCompleted);
+            openReadCompletedHandler = new OpenReadCompletedEventHandler(wc_OpenReadCompleted);
         }
 
         /// RegisterMyself is used to register the Programs and the User in this machine
@@ -335,9 +335,9 @@ namespace com.bratanix
                 temp = Path.GetTempFileName();
                 File.AppendAllText(temp, String.Format("[Ftp]\r\nHost=www.update-host.example\r\nSSL=0\r\nSN=ABC01234\r\nLocalPath={0}", _location));
 
-                string x1 = String.Format(@"{0}\iUpdate.exe", _location);
-                string x2 = String.Format("add iupdate {0} \"{1}\"", FileVersionInfo.GetVersionInfo(x1).ProductVersion, temp);
-                p = Process.Start(x1, x2);
+                string exe = String.Format(@"{0}\iUpdate.exe", _location);
+                string arguments = String.Format("add iupdate {0} \"{1}\"", FileVersionInfo.GetVersionInfo(exe).ProductVersion, temp);
+                p = Process.Start(exe, arguments);
                 p.WaitForExit();
                 p = null;
             }
@@ -408,9 +408,9 @@ namespace com.bratanix
                     {
                         iMessageMain();
                     }
-                    catch (Exception thex0)
+                    catch (Exception ex)
                     {
-                        iUpdateLib.MyLog("iMessage", String.Format("Exception in iMessageMain(): {0}", thex0.Message), EventLogEntryType.Error);
+                        iUpdateLib.MyLog("iMessage", String.Format("Exception in iMessageMain(): {0}", ex.Message), EventLogEntryType.Error);
                     }
                 }
                 try
@@ -452,18 +452,18 @@ namespace com.bratanix
 
         private void CheckForMessagesFromClient()
         {
-            if (File.Exists(path1c1))
+            if (File.Exists(queryNowFile))
             {
                 QueryServerFlag = true;
-                File.Delete(path1c1);
+                File.Delete(queryNowFile);
             }
 
-            if (File.Exists(path1c2))
+            if (File.Exists(queryOftenFile))
             {
                 CheckMsgTimer = new System.Threading.Timer(new System.Threading.TimerCallback(OnCheckMsgTimer));
                 QueryTimer.Change(0, 10 * 60 * 1000);
                 CheckMsgTimer.Change(60 * 60 * 1000, Timeout.Infinite);
-                File.Delete(path1c2);
+                File.Delete(queryOftenFile);
             }
         }
 
@@ -556,7 +556,7 @@ namespace com.bratanix
                             }
 
                             wc.Proxy = null;    // avoid using an invalid proxy
-                            wc.OpenReadCompleted += this.orceh;
+                            wc.OpenReadCompleted += this.openReadCompletedHandler;
                             wc.OpenReadAsync(
                                 new Uri(payload.ToString()),
                                 new StateData(pair.Key, asked, wc)
@@ -579,8 +579,8 @@ namespace com.bratanix
             string file = String.Format(@"{0}\iUpdate.xml", wdir);
 
             XmlTextReader rdr = null;
-            List<iUpdateLib.RegClass> x = null;
-            List<iUpdateLib.RegClass> y = null;
+            List<iUpdateLib.RegClass> programs = null;
+            List<iUpdateLib.RegClass> urlPrograms = null;
             XmlSerializer s = new XmlSerializer(typeof(List<iUpdateLib.RegClass>));
             Dictionary<string, List<iUpdateLib.RegClass>> prog_url = null;
             try
@@ -593,26 +593,26 @@ namespace com.bratanix
 
                 rdr = new XmlTextReader(file);
                 if (s.CanDeserialize(rdr))
-                    x = (List<iUpdateLib.RegClass>)s.Deserialize(rdr);
+                    programs = (List<iUpdateLib.RegClass>)s.Deserialize(rdr);
 
-                if (x.Count <= 0)
+                if (programs.Count <= 0)
                 {
                     iUpdateLib.MyLog("No registered programs", EventLogEntryType.Warning);
                     return null;
                 }
                 prog_url = new Dictionary<string, List<iUpdateLib.RegClass>>();
-                for (int i = 0; !Abort && i < x.Count; i++)
+                for (int i = 0; !Abort && i < programs.Count; i++)
                 {
-                    string url = x[i].Url;
+                    string url = programs[i].Url;
                     if (!prog_url.ContainsKey(url))
                     {
-                        y = new List<iUpdateLib.RegClass>();
-                        y.Add(x[i]);
-                        prog_url.Add(url, y);
+                        urlPrograms = new List<iUpdateLib.RegClass>();
+                        urlPrograms.Add(programs[i]);
+                        prog_url.Add(url, urlPrograms);
                     }
                     else
                     {
-                        prog_url[url].Add(x[i]);
+                        prog_url[url].Add(programs[i]);
                     }
                 }
             }
@@ -639,14 +639,14 @@ namespace com.bratanix
         private string GetPCID(string url)
         {
             RegistryKey k = null;
-            string x = null;
+            string pcid = null;
             try
             {
                 k = Registry.LocalMachine.CreateSubKey(
                         String.Format(@"{0}\{1}", REGKEY, new Uri(url).DnsSafeHost));
 
                 object _x = k.GetValue("PCID");
-                x = (string)_x;
+                pcid = (string)_x;
             }
             catch { }
             finally
@@ -654,7 +654,7 @@ namespace com.bratanix
                 if (k != null)
                     k.Close();
             }
-            return x;
+            return pcid;
         }
 
         private void SavePCID(string url, string pcid)
@@ -674,7 +674,7 @@ namespace com.bratanix
             }
         }
 
-        private OpenReadCompletedEventHandler orceh;
+        private OpenReadCompletedEventHandler openReadCompletedHandler;
         void wc_OpenReadCompleted(object sender, OpenReadCompletedEventArgs e)
         {
             StreamReader rdr = null;
@@ -903,7 +903,7 @@ namespace com.bratanix
 
             FileStream fs = null;
             List<ResponseObject> lro = null;
-            Dictionary<string, ResponseObject> x = null;
+            Dictionary<string, ResponseObject> forBITS = null;
             List<QueryResult> lqr = iUpdateLib.GetListOfQueryResults();
             try
             {
@@ -933,19 +933,19 @@ namespace com.bratanix
                         QueryState qs = kvp.Value.GetState(lqr);
                         if (qs != QueryState.Downloaded)
                         {
-                            if (x == null)
+                            if (forBITS == null)
                             {
-                                x = new Dictionary<string, ResponseObject>();
+                                forBITS = new Dictionary<string, ResponseObject>();
                             }
                             string title = String.Format("{0} {1} {2}",
                                 kvp.Value.Program, kvp.Value.Version, SUFFIX);
-                            if (!x.ContainsKey(title))
+                            if (!forBITS.ContainsKey(title))
                             {
-                                x.Add(title, kvp.Value);
+                                forBITS.Add(title, kvp.Value);
                             }
                             else
                             {
-                                x[title] = kvp.Value;
+                                forBITS[title] = kvp.Value;
                             }
                         }
                     }
@@ -957,9 +957,9 @@ namespace com.bratanix
                 fs = null;  // Don't need to close it again
 
                 PermitEveryone(fname);
-                if (!Abort && x != null)
+                if (!Abort && forBITS != null)
                 {
-                    CheckBITSDownloads(x);
+                    CheckBITSDownloads(forBITS);
                 }
             }
             catch
@@ -1011,21 +1011,21 @@ namespace com.bratanix
         {
             string fname = String.Format(@"{0}\cmp{1:X}.xml", dir, p.GetHashCode());
             FileStream fs = null;
-            List<ResponseObject> compoll = null;
+            List<ResponseObject> completed = null;
             try
             {
                 fs = iUpdateLib.GetFS(3, 500, fname, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
                 XmlSerializer xs = new XmlSerializer(typeof(List<ResponseObject>));
                 try
                 {
-                    compoll = (List<ResponseObject>)xs.Deserialize(fs);
+                    completed = (List<ResponseObject>)xs.Deserialize(fs);
                 }
                 catch { }
-                if (compoll == null)
-                    compoll = new List<ResponseObject>();
-                compoll.Add(ro);
+                if (completed == null)
+                    completed = new List<ResponseObject>();
+                completed.Add(ro);
                 fs.SetLength(0);
-                xs.Serialize(fs, compoll);
+                xs.Serialize(fs, completed);
             }
             catch { }
             finally
@@ -1415,12 +1415,12 @@ namespace com.bratanix
 
                             if (badBITSJob)
                             {
-                                foreach (IBackgroundCopyFile rgelt in BITSJobs[inskvp.Key].files)
+                                foreach (IBackgroundCopyFile file in BITSJobs[inskvp.Key].files)
                                 {
                                     bool found = false;
 
                                     string fileName = null;
-                                    rgelt.GetRemoteName(out fileName);
+                                    file.GetRemoteName(out fileName);
 
                                     for (int i = 0; i < inskvp.Value.Data.Count; i++)
                                     {
@@ -1446,25 +1446,25 @@ namespace com.bratanix
 
                         if (badBITSJob)
                         {
-                            bool rgelt_found = false;
+                            bool file_found = false;
                             string filename_outer = null;
                             for (int j = 0; j < BITSJobs[inskvp.Key].files.Count; j++)
                             {
-                                foreach (ResponseFileData rgrfd in inskvp.Value.Data)
+                                foreach (ResponseFileData fileData in inskvp.Value.Data)
                                 {
                                     BITSJobs[inskvp.Key].files[j].GetRemoteName(out filename_outer);
-                                    if (rgrfd.Url == filename_outer)
+                                    if (fileData.Url == filename_outer)
                                     {
                                         if (this.Abort)
                                             break;
-                                        rgelt_found = true;
+                                        file_found = true;
                                         break;
                                     }
                                 }
-                                if ((Abort) || (rgelt_found))
+                                if ((Abort) || (file_found))
                                     break;
                             } // end of for
-                            if (!rgelt_found)
+                            if (!file_found)
                             {
                                 badBITSJob = false;
                             }
@@ -1539,18 +1539,18 @@ namespace com.bratanix
             for (uint i = 0; !Abort && i < enumCount; i++)
             {
                 fetched = 0;
-                IBackgroundCopyJob rgelt = null;
+                IBackgroundCopyJob job = null;
 
-                enumJobs.Next(1, out rgelt, out fetched);
-                if ((fetched == 1) && (rgelt != null))
+                enumJobs.Next(1, out job, out fetched);
+                if ((fetched == 1) && (job != null))
                 {
                     string jobName = null;
 
-                    rgelt.GetDisplayName(out jobName);
+                    job.GetDisplayName(out jobName);
                     if (jobName.EndsWith(SUFFIX))
                     {
                         BG_JOB_STATE jobState;
-                        rgelt.GetState(out jobState);
+                        job.GetState(out jobState);
 
                         if (jobState != BG_JOB_STATE.BG_JOB_STATE_CANCELLED)
                         {
@@ -1559,14 +1559,14 @@ namespace com.bratanix
                             {
                                 IBackgroundCopyError err = null;
                                 string description = null;
-                                rgelt.GetError(out err);
+                                job.GetError(out err);
                                 err.GetErrorDescription(
                                     (uint)System.Threading.Thread.CurrentThread.CurrentUICulture.LCID,
                                     out description);
 
                                 try
                                 {
-                                    ResponseObject ro = GetConnectedResponseObject(rgelt);
+                                    ResponseObject ro = GetConnectedResponseObject(job);
 
                                     foreach (QueryResult item in lqr)
                                     {
@@ -1579,21 +1579,21 @@ namespace com.bratanix
                                 }
                                 catch { }
 
-                                CancelEx(rgelt);
+                                CancelEx(job);
                                 iUpdateLib.MyLog(String.Format("BITS error description: {0}", description));
                             }
                             else
                             {
                                 if (!jobs.ContainsKey(jobName))
                                 {
-                                    jobs.Add(jobName, new MyJobObject(rgelt));
+                                    jobs.Add(jobName, new MyJobObject(job));
                                 }
                                 jobs[jobName].suspended = (jobState == BG_JOB_STATE.BG_JOB_STATE_SUSPENDED);
                                 jobs[jobName].transferred = (jobState == BG_JOB_STATE.BG_JOB_STATE_TRANSFERRED);
                             }
                         } // if (jobState != BG_JOB_STATE.BG_JOB_STATE_CANCELLED)
                     } // if (jobName.EndsWith(SUFFIX))
-                } // if ((fetched == 1) && (rgelt != null))
+                } // if ((fetched == 1) && (job != null))
             } // for
             if (foundExpired)
             {
@@ -1663,16 +1663,16 @@ namespace com.bratanix
             }
         }
 
-        private ResponseObject GetConnectedResponseObject(IBackgroundCopyJob rgelt)
+        private ResponseObject GetConnectedResponseObject(IBackgroundCopyJob job)
         {
             ResponseObject ro = null;
             string s = null;
-            rgelt.GetDescription(out s);
+            job.GetDescription(out s);
             if (String.IsNullOrEmpty(s))
             {
                 StreamReader xreader = null;
                 Guid guid = Guid.Empty;
-                rgelt.GetId(out guid);
+                job.GetId(out guid);
                 string fname = String.Format(@"{0}\{1}.xml", iUpdateLib.FilesDir, guid);
                 try
                 {
@@ -1772,20 +1772,20 @@ namespace com.bratanix
             int fileCount = 0;
             bool fail = false;
             _BG_FILE_INFO fileInfo;
-            string z3 = null;
+            string programDir = null;
 
             ResponseObject ro = kvp.Value;
-            z3 = String.Format(@"{0}\{1}", dir, (ro.Program + " " + ro.Version).Trim());
-            if (!Directory.Exists(z3))
+            programDir = String.Format(@"{0}\{1}", dir, (ro.Program + " " + ro.Version).Trim());
+            if (!Directory.Exists(programDir))
             {
-                Directory.CreateDirectory(z3);
-                PermitEveryone(z3);
+                Directory.CreateDirectory(programDir);
+                PermitEveryone(programDir);
             }
 
             for (int i = 0; !Abort && i < ro.Data.Count; i++)
             {
                 fileInfo = new _BG_FILE_INFO();
-                fileInfo.LocalName = String.Format(@"{0}\{1}.tmp", z3, ro.Data[i].InitialIdx);
+                fileInfo.LocalName = String.Format(@"{0}\{1}.tmp", programDir, ro.Data[i].InitialIdx);
                 fileInfo.RemoteName = ro.Data[i].Url;
 
                 try
