@@ -125,8 +125,7 @@ namespace com.bratanix
                 RegistryKey k = hklm.OpenSubKey(theKey);
                 if (k != null)
                 {
-                    object obj = k.GetValue("PCID", "0");
-                    account = (string)obj;
+                    account = (string)k.GetValue("PCID", "0");
                     k.Close();
                 }
             }
@@ -645,8 +644,7 @@ namespace com.bratanix
                 k = Registry.LocalMachine.CreateSubKey(
                         String.Format(@"{0}\{1}", REGKEY, new Uri(url).DnsSafeHost));
 
-                object _x = k.GetValue("PCID");
-                pcid = (string)_x;
+                pcid = (string)k.GetValue("PCID");
             }
             catch { }
             finally
@@ -1042,7 +1040,6 @@ namespace com.bratanix
         {
             StringReader sr = null;
             string s = null;
-            string progname = null;
             string message = null;
             string parm1 = null;
             string parm2 = null;
@@ -1615,10 +1612,6 @@ namespace com.bratanix
                     job.SetDescription(xwriter.ToString());
                     return true;
                 }
-                catch
-                {
-                    throw;
-                }
                 finally
                 {
                     if (xwriter != null)
@@ -1771,7 +1764,6 @@ namespace com.bratanix
 
             int fileCount = 0;
             bool fail = false;
-            _BG_FILE_INFO fileInfo;
             string programDir = null;
 
             ResponseObject ro = kvp.Value;
@@ -1784,13 +1776,9 @@ namespace com.bratanix
 
             for (int i = 0; !Abort && i < ro.Data.Count; i++)
             {
-                fileInfo = new _BG_FILE_INFO();
-                fileInfo.LocalName = String.Format(@"{0}\{1}.tmp", programDir, ro.Data[i].InitialIdx);
-                fileInfo.RemoteName = ro.Data[i].Url;
-
                 try
                 {
-                    job.AddFile(fileInfo.RemoteName, fileInfo.LocalName);
+                    job.AddFile(ro.Data[i].Url, String.Format(@"{0}\{1}.tmp", programDir, ro.Data[i].InitialIdx));
                     fileCount++;
                 }
                 catch

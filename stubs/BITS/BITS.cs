@@ -24,12 +24,6 @@ namespace com.bratanix
         BG_JOB_TYPE_DOWNLOAD
     }
 
-    public struct _BG_FILE_INFO
-    {
-        public string RemoteName;
-        public string LocalName;
-    }
-
     public interface IBackgroundCopyManager
     {
         void CreateJob(string DisplayName, BG_JOB_TYPE Type, out Guid pJobId, out IBackgroundCopyJob ppJob);
