@@ -9,7 +9,6 @@ using System.Xml.Serialization;
 using System.Threading;
 using System.Diagnostics;
 using Microsoft.Win32;
-using com.bratanix;
 using System.Security;
 using System.Security.AccessControl;
 
